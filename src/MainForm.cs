@@ -332,7 +332,7 @@ namespace RallaLio
                     status.Text = L.T("Coloque o launcher dentro da pasta do jogo (onde fica o GrandFantasia.exe).", "Coloca el launcher dentro de la carpeta del juego (donde está GrandFantasia.exe).", "Put the launcher inside the game folder (where GrandFantasia.exe is).");
                     return;
                 }
-                var fresh = await updater.Run();                    // atualização do jogo
+                var fresh = await updater.Run(System.Threading.CancellationToken.None); // atualização do jogo
                 await Task.Run(() => updater.SyncTranslation());    // mantém a tradução do jogo
                 await Task.Run(() => updater.SyncLoadingScreens()); // telas personalizadas de carregamento
                 await Task.Run(() => updater.ApplyTheme());          // aplica a interface escolhida
@@ -384,7 +384,7 @@ namespace RallaLio
             var rules = await Task.Run(() => Guard.Fetch(tk));
             // Only findings flagged Block stop the launch. Other findings are dropped here and do
             // not reach the report below.
-            var blocked = (await Task.Run(() => Guard.Scan(rules))).Where(f => f.Block).ToList();
+            var blocked = (await Task.Run(() => Guard.Scan(rules, null))).Where(f => f.Block).ToList();
             if (blocked.Count > 0)
             {
                 await Task.Run(() => Guard.Report(tk, "guard_warn", "antes de jogar: " + Guard.Summary(blocked)));

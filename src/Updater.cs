@@ -657,7 +657,7 @@ namespace RallaLio
             if (!url.StartsWith("https://launcher-host.example/")) return false;     // o manifesto não escolhe o host
 
             Report(L.T("Atualizando o launcher para a versão ", "Actualizando el launcher a la versión ", "Updating the launcher to version ") + mv + "...", 0);
-            string me = Process.GetCurrentProcess().MainModule.FileName;
+            string me = Application.ExecutablePath;
             string tmp = me + ".new";
             await Net.DownloadFile(url, tmp, delegate(long d, long t) { Report(L.T("Atualizando o launcher...", "Actualizando el launcher...", "Updating the launcher..."), t > 0 ? (double)d / (double)t : 0); });
             // The hash is compared in lower case. An empty or missing sha256 never matches, so the
