@@ -423,6 +423,9 @@ namespace RallaLio
             // always starts with some portrait files.
             try { status.Text = L.T("Preparando os retratos...", "Preparando los retratos...", "Preparing portraits..."); await Portraits.Apply(account); }
             catch { Portraits.EnsureDefaults(); }
+            // Guarantees the game's video path (D3D9.dll, dgVoodoo2) before the game opens; its
+            // progress goes to the status line.
+            await Video.Repair(t => BeginInvoke(new Action(() => status.Text = t)));
             try
             {
                 // The game is started already logged in using these arguments. gamePassword is the
