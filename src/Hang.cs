@@ -20,8 +20,10 @@ namespace RallaLio
                 DateTime since = DateTime.MinValue;
                 try
                 {
-                    while (!game.WaitForExit(2000))
+                    // Polled: under Mono, waiting on a process that is not a child returns at once.
+                    while (!game.HasExited)
                     {
+                        Thread.Sleep(2000);
                         game.Refresh();
                         if (game.MainWindowHandle == IntPtr.Zero || game.Responding) { since = DateTime.MinValue; continue; }
                         if (since == DateTime.MinValue) since = DateTime.UtcNow;

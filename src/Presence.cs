@@ -65,7 +65,8 @@ namespace RallaLio
                     Timestamps = new Timestamps(start),
                     Assets = new Assets { LargeImageKey = "logo" }
                 });
-                game.WaitForExit();
+                // Polled: under Mono, waiting on a process that is not a child returns at once.
+                while (!game.HasExited) System.Threading.Thread.Sleep(2000);
                 client.ClearPresence();
             }
         }
