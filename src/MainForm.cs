@@ -778,10 +778,10 @@ namespace RallaLio
             cy = 0;
             Heading(L.T("GUERRA DE TERRITÓRIOS (TW)", "GUERRA DE TERRITORIOS (TW)", "TERRITORY WAR (TW)"));
             Lbl(Json.Str(home, "battles.tw.label") + L.T(" · horário de Brasília", " · hora de Brasil", " · Brasília time"), 9f, Theme.Muted);
-            var twTime = Lbl("", 20f, Theme.Crimson, true);
+            var twTime = Lbl(" ", 20f, Theme.Crimson, true);
             Heading("GVG EM KASLOW");
             Lbl(L.T("8 guildas → quartas → semifinal → campeã · ", "8 gremios → cuartos → semifinal → campeón · ", "8 guilds → quarterfinals → semifinal → champion · ") + Json.Str(home, "battles.gvg.label"), 9f, Theme.Muted);
-            var gvgTime = Lbl("", 20f, Theme.Crimson, true);
+            var gvgTime = Lbl(" ", 20f, Theme.Crimson, true);
             Action tickWar = () =>
             {
                 // Server times are converted to UTC before subtracting, so local time zone
