@@ -53,6 +53,7 @@ namespace RallaLio.Tests
                 await u.Run(CancellationToken.None);
                 u.ApplyTheme();
                 SameAsPatch("UI_temas/dark/UI/x.dds", "UI/x.dds");
+                Assert.False(File.Exists(G("tema.txt")));
                 Assert.Equal("the game's own file", File.ReadAllText(G(".gfa", "tema-orig", "UI", "x.dds")));
 
                 Updater.Theme = "armageddon";
