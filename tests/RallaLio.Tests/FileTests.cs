@@ -76,7 +76,7 @@ namespace RallaLio.Tests
         }
 
         // The dgVoodoo.conf the launcher carries, as the lag fix puts it in the game folder.
-        static void CopyConf()
+        internal static void CopyConf()
         {
             using (var s = typeof(Config).Assembly.GetManifestResourceStream("dgVoodoo.conf"))
             using (var f = File.Create(G("dgVoodoo.conf"))) s.CopyTo(f);

@@ -1,10 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using Xunit;
 
 namespace RallaLio.Tests
@@ -169,6 +171,87 @@ namespace RallaLio.Tests
                     catch (IOException) { }
                 }
                 Directory.Delete(dir, true);
+            }
+        }
+
+        [Fact]
+        public void GuardClosesTheGameWhenACheatRuns()
+        {
+            string token = Json.Str(SignIn("jogador").Data, "token"), session = PlaySession(token);
+            Util.SaveSession("jogador", token, Util.Md5("segredo123"));
+            // A harmless native program under a name the guard's rules forbid.
+            string dir = Path.Combine(Path.GetTempPath(), "rallalio-guard-" + Guid.NewGuid().ToString("N")), cheat = Path.Combine(dir, "stubhack");
+            Directory.CreateDirectory(dir);
+            File.Copy("/bin/sleep", cheat);
+            string reports = Path.Combine(PortalState, "reports.log"), portal = Path.Combine(PortalState, "portal.log");
+            long fromReports = Length(reports), fromPortal = Length(portal);
+            Process game = StartGame(), hack = Process.Start(new ProcessStartInfo(cheat, "120") { UseShellExecute = false });
+            var run = new Thread(() => Guard.Run(game.Id, session));
+            run.SetApartmentState(ApartmentState.STA);
+            run.Start();
+            try
+            {
+                Form alert = null;
+                Assert.True(WaitFor(() => (alert = Application.OpenForms.OfType<GuardAlert>().FirstOrDefault()) != null, 60), "no cheat alert");
+                Assert.Equal("TRAPAÇA DETECTADA", (string)alert.Invoke(new Func<string>(() => alert.Text)));
+                Assert.True(game.HasExited);
+                string line = LogSince(reports, fromReports).Single(l => l.Contains(" kind=guard_block "));
+                Assert.Contains(" login=jogador ", line);
+                Assert.Contains("stubhack", line);
+                alert.Invoke(new Action(alert.Close));
+                Assert.True(run.Join(30000), "the guard kept running");
+                // The closing heartbeat ends the play session.
+                Assert.True(LogSince(portal, fromPortal).Count(l => l.EndsWith(" POST launcher.example/api/launcher/alive 200")) >= 2);
+                var sessions = (IDictionary<string, object>)Json.Get(Json.Parse(File.ReadAllText(Path.Combine(PortalState, "state.json"))), "Sessions");
+                Assert.False(sessions.ContainsKey(session));
+            }
+            finally
+            {
+                Kill(hack);
+                Kill(game);
+                Util.ClearSession();
+                Directory.Delete(dir, true);
+            }
+        }
+
+        [Fact]
+        public void GuardDiagnosisWritesTheRulesAndTheManifest()
+        {
+            string file = Path.GetTempFileName();
+            Util.SaveSession("jogador", Json.Str(SignIn("jogador").Data, "token"), "");
+            try
+            {
+                Guard.Diagnose(file);
+                string[] lines = File.ReadAllLines(file);
+                Assert.Equal("regras: 3 trechos, 1 hashes, dll desconhecida=avisa", lines[0]);
+                // The stand-in's patch has no .dll or .exe to compare.
+                Assert.Contains("manifesto: sem", lines);
+            }
+            finally
+            {
+                Util.ClearSession();
+                File.Delete(file);
+            }
+        }
+
+        [Fact]
+        public void PingOverlayLeavesWithTheGame()
+        {
+            Process game = StartGame();
+            var psi = new ProcessStartInfo("mono", Util.Quote(Path.Combine(Repo, "src", "bin", "Debug", "net48", "RallaLio.exe")) + " --ping " + game.Id) { UseShellExecute = false };
+            psi.EnvironmentVariables["MONO_IOMAP"] = "all";
+            Process overlay = Process.Start(psi);
+            try
+            {
+                Assert.False(overlay.WaitForExit(5000), "the overlay left while the game runs");
+                Kill(game);
+                Assert.True(overlay.WaitForExit(15000), "the overlay stayed after the game exited");
+                Assert.Equal(0, overlay.ExitCode);
+            }
+            finally
+            {
+                Kill(overlay);
+                Kill(game);
             }
         }
     }

@@ -93,6 +93,14 @@ namespace RallaLio.Tests
             return r;
         }
 
+        // Opens a play session in the stand-in as PLAY does and returns it (the stand-in reads the token only).
+        public static string PlaySession(string token)
+        {
+            ApiResult r = Net.Post("https://portal.example/api/launcher/play", new Dictionary<string, object> { { "token", token } }).Result;
+            Assert.True(r.Ok, r.Error);
+            return Json.Str(r.Data, "session");
+        }
+
         // Forgets a verified device of a login in the stand-in's state, so the next login asks for a code.
         public static void ForgetDevice(string login, string device)
         {
