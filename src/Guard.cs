@@ -648,7 +648,9 @@ namespace RallaLio
 
         static string ImagePath(int pid)
         {
-            IntPtr h = OpenProcess(0x1000, false, pid);
+            IntPtr h;
+            // Where kernel32 is missing (Mono), the path is unknown too.
+            try { h = OpenProcess(0x1000, false, pid); } catch { return null; }
             if (h == IntPtr.Zero) return null;
             try
             {

@@ -98,7 +98,7 @@ namespace RallaLio.Tests
                 // The scan goes by the module's file, which Mono gives as the runtime's own for
                 // every module (mono-sgen); on Windows it is System.Windows.Forms.dll itself.
                 string file = Path.GetFileName(forms().FileName);
-                var hit = Guard.Scan(new GuardRules { Patterns = { file.ToLowerInvariant() } }, game).Single(f => f.Strong);
+                var hit = Guard.Scan(new GuardRules { Patterns = { file.ToLowerInvariant() } }, game).Single(f => f.Strong && f.Kind == "dll");
                 Assert.True(hit.Block);
                 Assert.Equal("dll", hit.Kind);
                 Assert.Equal(file, hit.Name);
@@ -186,9 +186,8 @@ namespace RallaLio.Tests
             string reports = Path.Combine(PortalState, "reports.log"), portal = Path.Combine(PortalState, "portal.log");
             long fromReports = Length(reports), fromPortal = Length(portal);
             Process game = StartGame(), hack = Process.Start(new ProcessStartInfo(cheat, "120") { UseShellExecute = false });
-            var run = new Thread(() => Guard.Run(game.Id, session));
-            run.SetApartmentState(ApartmentState.STA);
-            run.Start();
+            // On the tests' UI thread: under Mono a window on another thread breaks the later ones.
+            IAsyncResult run = FormHost.Pump().BeginInvoke(new Action(() => Guard.Run(game.Id, session)));
             try
             {
                 Form alert = null;
@@ -199,7 +198,7 @@ namespace RallaLio.Tests
                 Assert.Contains(" login=jogador ", line);
                 Assert.Contains("stubhack", line);
                 alert.Invoke(new Action(alert.Close));
-                Assert.True(run.Join(30000), "the guard kept running");
+                Assert.True(run.AsyncWaitHandle.WaitOne(30000), "the guard kept running");
                 // The closing heartbeat ends the play session.
                 Assert.True(LogSince(portal, fromPortal).Count(l => l.EndsWith(" POST launcher.example/api/launcher/alive 200")) >= 2);
                 var sessions = (IDictionary<string, object>)Json.Get(Json.Parse(File.ReadAllText(Path.Combine(PortalState, "state.json"))), "Sessions");

@@ -135,7 +135,9 @@ namespace RallaLio.Tests
         static Control pump;
         public MainForm Form;
 
-        public FormHost()
+        // A control on that UI thread, which starts on first use. The launcher's other windows
+        // (the guard's alerts) must run there too.
+        public static Control Pump()
         {
             if (pump == null)
             {
@@ -152,8 +154,13 @@ namespace RallaLio.Tests
                 thread.Start();
                 ready.WaitOne();
             }
+            return pump;
+        }
+
+        public FormHost()
+        {
             var shown = new ManualResetEvent(false);
-            pump.Invoke(new Action(() =>
+            Pump().Invoke(new Action(() =>
             {
                 Form = new MainForm();
                 Form.Shown += (s, e) => shown.Set();

@@ -138,12 +138,11 @@ namespace RallaLio.Tests
 
                 // Each ranking kind shows its rows; player rows carry the initial and the portal avatar.
                 Nav(host, "rank");
-                var kinds = new[] { new[] { "Nível", "ABS" }, new[] { "MVP", "BA" }, new[] { "Batalha", "C" }, new[] { "Guildas", "" } };
-                foreach (var k in kinds)
+                foreach (var k in new[] { ("Nível", 3, "ABS"), ("MVP", 2, "BA"), ("Batalha", 1, "C"), ("Guildas", 2, "") })
                 {
-                    host.Click(k[0]);
-                    Assert.Equal(k[1] == "" ? 2 : k[1].Length, host.Ui(() => host.Content.Controls.OfType<Panel>().Count(p => p.Height == 36)));
-                    Assert.Equal(k[1], string.Concat(host.Ui(() => host.Content.Controls.OfType<Panel>().SelectMany(p => p.Controls.OfType<AvatarBox>()).Select(b => b.Letter).ToList())));
+                    host.Click(k.Item1);
+                    Assert.Equal(k.Item2, host.Ui(() => host.Content.Controls.OfType<Panel>().Count(p => p.Height == 36)));
+                    Assert.Equal(k.Item3, string.Concat(host.Ui(() => host.Content.Controls.OfType<Panel>().SelectMany(p => p.Controls.OfType<AvatarBox>()).Select(b => b.Letter).ToList())));
                 }
                 host.Click("Nível");
                 var boxes = host.Ui(() => host.Content.Controls.OfType<Panel>().SelectMany(p => p.Controls.OfType<AvatarBox>()).ToList());
@@ -152,14 +151,15 @@ namespace RallaLio.Tests
 
                 // The countdowns get a line's height and the owners list names an empty guild.
                 Nav(host, "war");
-                var war = host.Ui(() => host.Content.Controls.OfType<Label>().ToList());
+                var war = host.Ui(() => host.Content.Controls.OfType<Label>().Select(l => new { l.Text, Tall = l.Height >= l.Font.Height }).ToList());
                 foreach (string prefix in new[] { "começa em ", "próxima em " })
                 {
-                    Label l = war.Single(x => host.Ui(() => x.Text).StartsWith(prefix));
-                    Assert.Matches("^" + prefix + @"\d+d \d\dh \d\dm$", host.Ui(() => l.Text));
-                    Assert.True(host.Ui(() => l.Height >= l.Font.Height), prefix + "has no height");
+                    var countdown = war.Single(l => l.Text.StartsWith(prefix));
+                    Assert.Matches("^" + prefix + @"\d+d \d\dh \d\dm$", countdown.Text);
+                    Assert.True(countdown.Tall, prefix + "has no height");
                 }
-                Assert.Subset(new HashSet<string>(Labels(host, host.Content)), new HashSet<string> { "◆  Vale Verde:  Lobos do Norte", "◆  Porto Cinza:  sem dono" });
+                Assert.Contains("◆  Vale Verde:  Lobos do Norte", war.Select(l => l.Text));
+                Assert.Contains("◆  Porto Cinza:  sem dono", war.Select(l => l.Text));
             }
         }
 
@@ -204,8 +204,8 @@ namespace RallaLio.Tests
                         with("1920x1080").SelectedItem = "1920x1080";
                         with("Tela cheia").SelectedItem = "Tela cheia";
                         with("144").SelectedItem = "144";
-                        with("16x").SelectedItem = "16x";
-                        with("2x").SelectedItem = "4x";
+                        with("16x").SelectedItem = "16x";   // filter
+                        with("2x").SelectedItem = "4x";     // antialiasing
                         with(Video.Profiles[3]).SelectedIndex = 3;
                         foreach (var c in host.Content.Controls.OfType<CheckBox>()) c.Checked = c.Text.StartsWith("VSync") || c.Text.StartsWith("Otimizações");
                         return 0;
