@@ -1062,7 +1062,7 @@ namespace RallaLio
             Lbl(L.T("Filtro, antialiasing e VSync usam a correção dgVoodoo2" + (AdvGraphics.HasConf ? "." : ": ligue a correção acima para eles valerem.") + " Valores altos pesam mais na placa de vídeo.", "Filtro, antialiasing y VSync usan la corrección dgVoodoo2" + (AdvGraphics.HasConf ? "." : ": activa la corrección de arriba para que funcionen.") + " Valores altos exigen más a la tarjeta gráfica.", "Filter, antialiasing and VSync use the dgVoodoo2 fix" + (AdvGraphics.HasConf ? "." : ": turn on the fix above for them to work.") + " High values are heavier on the graphics card."), 8.5f, Theme.Muted);
 
             cy += 8;
-            var msg = Lbl("", 9.5f, Theme.GoldDark, false, 16);
+            var msg = Lbl(" ", 9.5f, Theme.GoldDark, false, 16);
             var save = new FancyButton { Text = L.T("SALVAR", "GUARDAR", "SAVE"), FontSize = 10f };
             save.SetBounds(16, cy, 140, 36);
             save.Click += async (s, e) =>

@@ -212,6 +212,7 @@ namespace RallaLio.Tests
                     });
                     host.Click("SALVAR");
                     Assert.True(host.WaitFor(() => host.HasLabel("Configurações salvas. Valem na próxima vez que o jogo abrir."), 30), "not saved");
+                    Assert.True(host.Ui(() => host.Content.Controls.OfType<Label>().First(l => l.Text.StartsWith("Configurações salvas")).Height >= TextRenderer.MeasureText("A", Theme.Body(9.5f)).Height), "the message can't hold a line");
                     Assert.Equal(new[] { "1920", "1080", "1", "144" },
                         new[] { "ScreenWidth", "ScreenHeight", "FullScreenMode", "FpsLockValue" }.Select(k => IniPatch.Get(G("client.ini"), "Option", k)));
                     Assert.Equal(new[] { "1", "1", "1", "0", "0" },
