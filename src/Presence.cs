@@ -19,33 +19,14 @@ namespace RallaLio
         public static bool Enabled
         {
             get { return !File.Exists(DisabledFile); }
-            set
-            {
-                try
-                {
-                    if (value) { if (File.Exists(DisabledFile)) File.Delete(DisabledFile); }
-                    else
-                    {
-                        Directory.CreateDirectory(Path.GetDirectoryName(DisabledFile));
-                        File.WriteAllText(DisabledFile, "1");
-                    }
-                }
-                catch { }
-            }
+            set { try { if (value) File.Delete(DisabledFile); else { Directory.CreateDirectory(Path.GetDirectoryName(DisabledFile)); File.WriteAllText(DisabledFile, "1"); } } catch { } }
         }
 
         // a second instance runs as the presence child ("--presence <pid>") while the game runs
         public static void StartFor(Process game)
         {
             if (!Enabled || game == null) return;
-            try
-            {
-                var psi = new ProcessStartInfo(Application.ExecutablePath, "--presence " + game.Id);
-                psi.UseShellExecute = false;
-                psi.CreateNoWindow = true;
-                psi.WorkingDirectory = Config.GameDir;
-                Process.Start(psi);
-            }
+            try { Process.Start(new ProcessStartInfo(Application.ExecutablePath, "--presence " + game.Id) { UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = Config.GameDir }); }
             catch { }
         }
 
