@@ -128,8 +128,10 @@ namespace RallaLio
             try
             {
                 // A dev.txt marker in the game folder turns off the manifest check by returning
-                // null.
+                // null, in a debug build only: any user can write that file.
+#if DEBUG
                 if (File.Exists(Path.Combine(Config.GameDir, ".gfa", "dev.txt"))) return null;
+#endif
                 // The tick count in the query string keeps a cached manifest from being served.
                 ApiResult a = Net.Get(Config.PatchBase + "/manifest.json?t=" + DateTime.UtcNow.Ticks).GetAwaiter().GetResult();
                 if (a.Status != 200) return null;

@@ -8,7 +8,8 @@ namespace RallaLio
     // A minimal editor for INI-style files that are patched in place.
     //
     // Everything outside the single value we touch is preserved: line endings and
-    // any leading bytes are kept, since the file is read and written as Latin-1.
+    // any leading bytes are kept, since the file is read and written as Latin-1, or
+    // in the encoding its byte-order mark names, written back with the mark.
     // The whole file is re-read and re-written so that the key is looked up inside
     // its own section only.
     public static class IniPatch
@@ -71,7 +72,9 @@ namespace RallaLio
         public static bool Set(string path, string section, string key, string value)
         {
             if (!File.Exists(path)) return false;
-            string text = File.ReadAllText(path, Latin1);
+            string text;
+            Encoding enc;
+            using (var sr = new StreamReader(path, Latin1, true)) { text = sr.ReadToEnd(); enc = sr.CurrentEncoding; }
             // CRLF is used when the file has any CRLF or no newline at all, and LF only when the
             // file uses bare LF.
             string eol = text.Contains("\r\n") || !text.Contains("\n") ? "\r\n" : "\n";
@@ -115,7 +118,7 @@ namespace RallaLio
 
                         // The value is everything up to the line end.
                         text = text.Substring(0, bounds[0]) + raw.Substring(0, v) + value + text.Substring(bounds[1]);
-                        File.WriteAllText(path, text, Latin1);
+                        File.WriteAllText(path, text, enc);
                         return true;
                     }
                 }
@@ -134,7 +137,7 @@ namespace RallaLio
                 if (insertAt == text.Length && !text.EndsWith("\n")) line = eol + key + "=" + value;
                 text = text.Insert(insertAt, line);
             }
-            File.WriteAllText(path, text, Latin1);
+            File.WriteAllText(path, text, enc);
             return true;
         }
 

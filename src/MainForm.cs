@@ -519,7 +519,8 @@ namespace RallaLio
 
         void BuildSide()
         {
-            side.Controls.Clear();
+            // Disposing a control also removes it from the card, so its window is released.
+            while (side.Controls.Count > 0) side.Controls[0].Dispose();
             int y = 10;
             // Each banner is placed at the shared y and moves it down by its own height, so the
             // order of the calls below sets the vertical layout.
@@ -623,13 +624,13 @@ namespace RallaLio
         {
             view = v;
             foreach (var b in nav) { b.Selected = (string)b.Tag == v; b.Invalidate(); }
-            // The view's tick actions point at controls that are about to be cleared, so they are
+            // The view's tick actions point at controls that are about to be disposed, so they are
             // dropped before the new view adds its own.
             viewTicks.Clear();
             // Layout is suspended while the whole view is rebuilt, so the panel does not lay out
             // once for every control added.
             content.SuspendLayout();
-            content.Controls.Clear();
+            while (content.Controls.Count > 0) content.Controls[0].Dispose();
             // Scroll is reset before building because every child is placed at absolute cy
             // positions from 0. A scrolled panel would offset them.
             content.AutoScrollPosition = new Point(0, 0);
@@ -1094,7 +1095,7 @@ namespace RallaLio
                     var th = Updater.ThemeOptions.First(x => x[0] == (string)themeBox.SelectedItem);
                     string newTheme = th[1];
                     Updater.Ultra = th[2] == "1";
-                    bool themeChanged = false;
+                    bool themeChanged = false, langFailed = false;
                     if (newTheme != Updater.Theme)
                     {
                         // Throwing here skips the rest of the save and shows this text through the
@@ -1112,6 +1113,7 @@ namespace RallaLio
                         // handler only reflects this language change.
                         updater.LastFailures.Clear();
                         updater.SyncTranslation();
+                        langFailed = updater.LastFailures.Count > 0;
                         // A language change also needs the file check, so it reuses the same path
                         // as an interface change.
                         themeChanged = true;
@@ -1127,9 +1129,9 @@ namespace RallaLio
                         status.Text = L.T("Aplicando a mudança: verificando arquivos (obrigatório). O JOGAR libera quando terminar.", "Aplicando el cambio: verificando archivos (obligatorio). JUGAR se habilita al terminar.", "Applying the change: verifying files (required). PLAY unlocks when it finishes.");
                         _ = RunUpdate();
                     }
-                    // The message reads LastFailures after RunUpdate was only started, not
-                    // awaited, so it reports the translation sync done above.
-                    msg.Text = updater.LastFailures.Count > 0 ? L.T("Não foi possível trocar o idioma: feche o jogo e tente de novo.", "No se pudo cambiar el idioma: cierra el juego e inténtalo de nuevo.", "Could not change the language: close the game and try again.") : (themeChanged ? L.T("Salvo. Aguarde a verificação de arquivos (obrigatória) terminar antes de JOGAR.", "Guardado. Espera a que termine la verificación de archivos (obligatoria) antes de JUGAR.", "Saved. Wait for the file check (required) to finish before PLAY.") : L.T("Configurações salvas. Valem na próxima vez que o jogo abrir.", "Configuración guardada. Se aplica la próxima vez que abras el juego.", "Settings saved. They apply the next time the game opens."));
+                    // The message reports the translation sync done above, not the file check that
+                    // RunUpdate has only started, nor failures left by an earlier run.
+                    msg.Text = langFailed ? L.T("Não foi possível trocar o idioma: feche o jogo e tente de novo.", "No se pudo cambiar el idioma: cierra el juego e inténtalo de nuevo.", "Could not change the language: close the game and try again.") : (themeChanged ? L.T("Salvo. Aguarde a verificação de arquivos (obrigatória) terminar antes de JOGAR.", "Guardado. Espera a que termine la verificación de archivos (obligatoria) antes de JUGAR.", "Saved. Wait for the file check (required) to finish before PLAY.") : L.T("Configurações salvas. Valem na próxima vez que o jogo abrir.", "Configuración guardada. Se aplica la próxima vez que abras el juego.", "Settings saved. They apply the next time the game opens."));
                 }
                 catch (Exception ex) { msg.Text = L.T("Não foi possível salvar: ", "No se pudo guardar: ", "Could not save: ") + ex.Message + (Process.GetProcessesByName("GrandFantasia").Length > 0 ? L.T(" (feche o jogo antes)", " (cierra el juego antes)", " (close the game first)") : ""); }
                 finally { save.Enabled = true; }

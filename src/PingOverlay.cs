@@ -145,8 +145,9 @@ namespace RallaLio
                         ping = r.Status == IPStatus.Success ? (int)r.RoundtripTime : -1;
                     }
                     catch { ping = -1; }
-                    // BeginInvoke throws once the form is disposed, which ends the thread.
-                    try { BeginInvoke((Action)Invalidate); } catch { return; }
+                    // BeginInvoke throws until the window exists and once the form is disposed; only
+                    // the latter ends the thread.
+                    try { BeginInvoke((Action)Invalidate); } catch { if (IsDisposed) return; }
                     Thread.Sleep(2000);
                 }
             }
@@ -222,10 +223,8 @@ namespace RallaLio
             // drawing; otherwise the shared font is used.
             using (Font f = scale == 1f ? null : new Font(font.FontFamily, font.Size * scale, font.Style, font.Unit))
             using (var b = new SolidBrush(c))
-            {
-                var sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
+            using (var sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center })
                 gg.DrawString(txt, f ?? font, b, new RectangleF(0, 0, Width, Height), sf);
-            }
         }
 
         [StructLayout(LayoutKind.Sequential)]

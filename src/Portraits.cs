@@ -43,11 +43,11 @@ namespace RallaLio
                 // Missing slots or null entries become an empty url, which loads no image and
                 // writes a blank texture.
                 string u = i < slots.Count && slots[i] != null ? Convert.ToString(slots[i]) : "";
-                Image img = await Load(u);
-                WriteDds(Path.Combine(UiDir, "avatar_s" + (i + 1) + ".dds"), img, 128, 128, 88, 105, false);
+                using (Image img = await Load(u))
+                    WriteDds(Path.Combine(UiDir, "avatar_s" + (i + 1) + ".dds"), img, 128, 128, 88, 105, false);
             }
-            Image hudImg = await Load(Json.Str(game, "hud"));
-            WriteDds(Path.Combine(UiDir, "avatar_hud.dds"), hudImg, 128, 128, 80, 80, true);
+            using (Image hudImg = await Load(Json.Str(game, "hud")))
+                WriteDds(Path.Combine(UiDir, "avatar_hud.dds"), hudImg, 128, 128, 80, 80, true);
         }
 
         // circle mask: alpha channel of the embedded 128x128 PNG
@@ -76,7 +76,8 @@ namespace RallaLio
                 // The Bitmap copy lets the stream close; Image.FromStream needs its stream kept
                 // open.
                 using (var ms = new MemoryStream(File.ReadAllBytes(cache)))
-                return new Bitmap(Image.FromStream(ms));
+                using (var i = Image.FromStream(ms))
+                    return new Bitmap(i);
             }
             catch { return null; }
         }

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 
 namespace RallaLio
@@ -109,13 +110,14 @@ namespace RallaLio
 
         /// <summary>
         /// Empty or whitespace/quote-containing arguments are quoted; embedded quotes become \"
-        /// inside the quotes.
+        /// inside the quotes, and the backslashes before a quote or the closing quote are doubled,
+        /// so C:\dir\ gives "C:\dir\\".
         /// </summary>
         public static string Quote(string arg)
         {
             if (arg.Length > 0 && arg.IndexOfAny(new[] { ' ', '\t', '"' }) < 0)
                 return arg;
-            return "\"" + arg.Replace("\"", "\\\"") + "\"";
+            return "\"" + Regex.Replace(arg, @"(\\*)(""|\z)", m => m.Groups[1].Value + m.Groups[1].Value + (m.Groups[2].Length > 0 ? "\\\"" : "")) + "\"";
         }
 
         public static string FormatSize(long bytes)

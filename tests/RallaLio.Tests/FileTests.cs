@@ -36,6 +36,11 @@ namespace RallaLio.Tests
             File.Delete(Ini);
             GameSettings.Write(new Dictionary<string, string> { { "ScreenWidth", "1024" } });
             Assert.Equal("[Option]\r\nScreenWidth=1024\r\n", File.ReadAllText(Ini));
+
+            // A file saved as UTF-8 with a byte-order mark keeps the mark and its text.
+            File.WriteAllText(Ini, "[Option]\r\nName=Ação ★\r\nScreenWidth=800\r\n", new UTF8Encoding(true));
+            Assert.True(IniPatch.Set(Ini, "Option", "ScreenWidth", "1024"));
+            Assert.Equal(new UTF8Encoding(true).GetPreamble().Concat(Encoding.UTF8.GetBytes("[Option]\r\nName=Ação ★\r\nScreenWidth=1024\r\n")), File.ReadAllBytes(Ini));
         }
 
         [Fact]

@@ -151,6 +151,7 @@ namespace RallaLio.Tests
 
                 // The countdowns get a line's height and the owners list names an empty guild.
                 Nav(host, "war");
+                Assert.True(host.Ui(() => boxes.All(b => b.IsDisposed)), "the rank view's controls were kept");
                 var war = host.Ui(() => host.Content.Controls.OfType<Label>().Select(l => new { l.Text, Tall = l.Height >= l.Font.Height }).ToList());
                 foreach (string prefix in new[] { "começa em ", "próxima em " })
                 {
